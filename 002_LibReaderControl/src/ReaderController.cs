@@ -103,12 +103,14 @@ namespace LibReaderControl
         public void open_tray()
         {
             m_reader.StopMode();
+            m_scan_mode = null;
             m_reader.StartUnloadSample(iAmDoingNothing);
         }
 
         public void close_tray()
         {
             m_reader.StopMode();
+            m_scan_mode = null;
             m_reader.StartLoadSample(iAmDoingNothing);
         }
 
