@@ -28,5 +28,15 @@ namespace CYVELIA.AR.Remote.Client
             // fields, so each call replaces the handlers of proxies created earlier.
             return new ClientProxy(hostname, port, timeoutInMs, onError, onConnectionClosed);
         }
+
+        /// <summary>
+        /// Returns a proxy to a simulated instrument, for use without hardware; it needs no server.
+        /// </summary>
+        /// <param name="onError">Error handler for asynchronuos (events, callbacks etc.) error.</param>
+        /// <param name="onConnectionClosed">Handler which will be called, if the connection to remote server has losed.</param>
+        public static IClientProxy CreateSimulatedProxy(Action<Exception> onError, Action onConnectionClosed)
+        {
+            return new SimulatedProxy(onError, onConnectionClosed);
+        }
     }
 }

@@ -113,15 +113,16 @@ namespace CYVELIA.AR.Remote.Client.Modes
 
         public void StartContinuousAcquisition(Action<AsyncStatus,long> imageAcquired)
         {
-            // The previous loop sees cancellation only if StopAcquisition was called; disposing
-            // without cancelling leaves it running and occupying the single scheduler thread.
-            _cts.Dispose();
+            // The previous loop is cancelled and watches only its own token, so it ends after its
+            // current sleep and frees the single scheduler thread for the new one.
+            _cts.Cancel();
 
             _cts = new CancellationTokenSource();
-            _currentImageId = 0;
+            var token = _cts.Token;
             _taskFactory.StartNew(()=>
             {
-                while (!_cts.IsCancellationRequested)
+                _currentImageId = 0;
+                while (!token.IsCancellationRequested)
                 {
                     // Image ids restart at 0 for every acquisition and increase by one about every
                     // 100 ms, e.g. id 9 after roughly one second.
