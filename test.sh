@@ -9,7 +9,8 @@ mkdir -p "$TEMPLATE"
 cp "002_LibReaderControl/Template Method/"* "$TEMPLATE/"
 export MONO_IOMAP=all
 export USERPROFILE="${USERPROFILE:-$(mktemp -d)}"
-RUNNER="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
+PACKAGES="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')"
+RUNNER="$PACKAGES/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
 set +e
 timeout 900 mono "$RUNNER" tests/bin/Debug/net48/Tests.dll -parallel none -noappdomain | tee tests/bin/xunit.log
 STATUS=${PIPESTATUS[0]}

@@ -121,11 +121,11 @@ namespace StandInServer
         }
 
         /// <summary>
-        /// Reads the plate file, with .svmpd added when the path has no extension.
+        /// Reads the plate file, with .svmpd added when the path as given names no file.
         /// </summary>
         public static Plate Load(string path)
         {
-            return new Plate(File.ReadAllText(Path.HasExtension(path) ? path : path + ".svmpd"));
+            return new Plate(File.ReadAllText(File.Exists(path) ? path : path + ".svmpd"));
         }
 
         public string[] ScanAreas
