@@ -95,6 +95,13 @@ namespace StandInServer
             return data;
         }
 
+        protected ScanResult Result(string resultId)
+        {
+            CheckActive();
+            lock (_instrument.Results)
+                return _instrument.Results[resultId];
+        }
+
         private ImageResult Opened()
         {
             CheckActive();
@@ -196,9 +203,7 @@ namespace StandInServer
 
         public ScanResult GetScanResult(string resultId)
         {
-            CheckActive();
-            lock (_instrument.Results)
-                return _instrument.Results[resultId];
+            return Result(resultId);
         }
 
         /// <summary>
@@ -232,9 +237,7 @@ namespace StandInServer
 
         public ScanResult GetScanjobResult(string resultId)
         {
-            CheckActive();
-            lock (_instrument.Results)
-                return _instrument.Results[resultId];
+            return Result(resultId);
         }
 
         public void DeleteScanjobResult(string resultId)
