@@ -16,7 +16,7 @@ namespace Tests
         {
             var histo8 = ImageTools.CreateHistogram(Gray8, Pixels8);
             Assert.Equal(256, histo8.Length);
-            Assert.Equal(new ushort[] { 1, 8, 1 }, new[] { histo8[0], histo8[5], histo8[200] });
+            Assert.Equal(new[] { 1, 8, 1 }, new[] { histo8[0], histo8[5], histo8[200] });
 
             var histo12 = ImageTools.CreateHistogram(new ImageInfo(3, 1, 12, 0), new byte[] { 0x34, 0x02, 0xFF, 0x0F, 0x34, 0x02 });
             Assert.Equal(4096, histo12.Length);
@@ -41,6 +41,19 @@ namespace Tests
             // 15% of 10 pixels cuts off the single darkest and brightest pixels.
             ImageTools.GetMinMaxPixValue(Gray8, Pixels8, out min, out max, 15);
             Assert.Equal(new ushort[] { 5, 5 }, new[] { min, max });
+        }
+
+        [Fact]
+        public void MoreThan65535PixelsOfOneValueAreCounted()
+        {
+            var info = new ImageInfo(400, 200, 8, 5);
+            var data = new byte[80000];
+            for (int i = 0; i < data.Length; i++)
+                data[i] = (byte) (i < 70000 ? 10 : 200);
+            Assert.Equal(33.75, ImageTools.GetMeanPixValue(info, data));
+            ushort min, max;
+            ImageTools.GetMinMaxPixValue(info, data, out min, out max, 20);
+            Assert.Equal(new ushort[] { 10, 10 }, new[] { min, max });
         }
 
         [Fact]

@@ -121,7 +121,7 @@ namespace CYVELIA.AR.Remote.Client.Helper
         /// <param name="imgInfo">The source image info of the input raw image</param>
         /// <param name="rawImgData">A pointer to the input raw image data</param>
         /// <returns>An array with the length 2^bitdepth(imgInfo). An array fiels contains the number of the pixels with the index-value in the image.</returns>
-        public static ushort[] CreateHistogram(ImageInfo imgInfo, byte[] rawImgData)
+        public static int[] CreateHistogram(ImageInfo imgInfo, byte[] rawImgData)
         {
             if ((imgInfo.Bitdepth < 8 || imgInfo.Bitdepth > 16))
                 throw new ArgumentException("Source image bitdepth error (> 8 and < 16)");
@@ -131,7 +131,7 @@ namespace CYVELIA.AR.Remote.Client.Helper
             // Subtraction binds tighter than the shift, so this is 2 << (Bitdepth - 1), i.e.
             // 2^Bitdepth entries, for example 4096 for 12 bit. Pixel values must fit in Bitdepth
             // bits or indexing throws.
-            var histo = new ushort[2 << (int) imgInfo.Bitdepth - 1];
+            var histo = new int[2 << (int) imgInfo.Bitdepth - 1];
 
             // BytesPerPixel must match the data: 1 is enough for 8 bit, but deeper images need at
             // least 2 because the byte at offset +1 is read.
