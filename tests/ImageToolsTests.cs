@@ -54,6 +54,14 @@ namespace Tests
             ushort min, max;
             ImageTools.GetMinMaxPixValue(info, data, out min, out max, 20);
             Assert.Equal(new ushort[] { 10, 10 }, new[] { min, max });
+
+            var data16 = new byte[160000];
+            for (int i = 0; i < data16.Length; i += 2)
+            {
+                data16[i] = 0x40;
+                data16[i + 1] = 0x9C; // 40000
+            }
+            Assert.Equal(40000.0, ImageTools.GetMeanPixValue(new ImageInfo(400, 200, 16, 5), data16));
         }
 
         [Fact]

@@ -29,7 +29,7 @@ namespace CYVELIA.AR.Remote.Client.Helper
             long divider = 0;
             for (int i = 0; i < histo.Length; i++)
             {
-                dividend += histo[i] * i;
+                dividend += (long) histo[i] * i;
                 divider += histo[i];
             }
             return (double) dividend / (double) divider;
