@@ -95,8 +95,8 @@ namespace Tests
         {
             Wait.For<AsyncStatus>(_proxy.StartLoadSample);
             Assert.True(_proxy.IsSampleLoaded);
-            Wait.For<AsyncStatus>(_proxy.StartUnloadSample);
-            Assert.False(_proxy.IsSampleLoaded);
+            // A done handler may read the proxy's properties.
+            Assert.False(Wait.For<bool>(done => _proxy.StartUnloadSample(s => done(_proxy.IsSampleLoaded))));
 
             _proxy.StartMode<IScanMode>();
             Assert.Throws<ClientSideException>(() => _proxy.StartLoadSample(s => { }));

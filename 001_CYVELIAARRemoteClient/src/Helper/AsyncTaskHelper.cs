@@ -52,11 +52,13 @@ namespace CYVELIA.AR.Remote.Client.Helper
 
         /// <summary>
         /// Blocks the caller until the function and its error handling finish; on a fault, reading
-        /// Result rethrows, so Wait throws an AggregateException.
+        /// Result rethrows, so Wait throws an AggregateException. Called from a callback on the
+        /// worker, the function runs beside it, since queued behind it, it would never start.
         /// </summary>
         public static Task<TResult> Call<TResult>(Func<TResult> function)
         {
-            var tsk = TaskFactory.StartNew(function).ContinueWith(t =>
+            var started = TaskScheduler.Current == TaskFactory.Scheduler ? Task.Run(function) : TaskFactory.StartNew(function);
+            var tsk = started.ContinueWith(t =>
             {
                 if (t.IsFaulted)
                 {
@@ -75,7 +77,7 @@ namespace CYVELIA.AR.Remote.Client.Helper
                     }
                 }
                 return t.Result;
-            });
+            }, TaskScheduler.Default);
             tsk.Wait();
             return tsk;
         }
