@@ -312,20 +312,26 @@ namespace CYVELIA.AR.Remote.Client
         private void Cleanup()
         {
             // Every exception is swallowed and _connected is reset whatever happened. This lets it
-            // run from the constructor's failure path and from the finalizer.
+            // run from the constructor's failure path and from the finalizer. The connection is
+            // disposed even when stopping the mode or detaching the handlers fails.
             try
             {
-                StopMode();
+                try
+                {
+                    StopMode();
 
-                _iarRemote.StartInitDone -= OnStartInitDone;
-                _iarRemote.StartShutdownDone -= OnStartShutdownDone;
-                _iarRemote.StartLoadSampleDone -= OnStartLoadSampleDone;
-                _iarRemote.StartUnloadSampleDone -= OnStartUnloadSampleDone;
+                    _iarRemote.StartInitDone -= OnStartInitDone;
+                    _iarRemote.StartShutdownDone -= OnStartShutdownDone;
+                    _iarRemote.StartLoadSampleDone -= OnStartLoadSampleDone;
+                    _iarRemote.StartUnloadSampleDone -= OnStartUnloadSampleDone;
 
-                _iarRemote = null;
-
-                _connection.Dispose();
-                _connection = null;
+                    _iarRemote = null;
+                }
+                finally
+                {
+                    _connection.Dispose();
+                    _connection = null;
+                }
             }
             catch
             {
