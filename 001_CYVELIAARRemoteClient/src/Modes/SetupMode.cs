@@ -78,27 +78,32 @@ namespace CYVELIA.AR.Remote.Client.Modes
 
         private void OnStartMoveZDone(AsyncStatus status)
         {
-            if (_startMoveZDoneHandler != null)
+            // Each move handler is read when its event arrives, so a move started before the
+            // queued call runs is not told that it is done.
+            var handler = _startMoveZDoneHandler;
+            if (handler != null)
             {
-                Action call = () => _startMoveZDoneHandler(status);
+                Action call = () => handler(status);
                 AsyncTaskHelper.Call(call);
             }
         }
 
         private void OnStartMoveWithinScanAreaDone(AsyncStatus status)
         {
-            if (_startMoveWithinScanAreaDoneHanlder != null)
+            var handler = _startMoveWithinScanAreaDoneHanlder;
+            if (handler != null)
             {
-                Action call = () => _startMoveWithinScanAreaDoneHanlder(status);
+                Action call = () => handler(status);
                 AsyncTaskHelper.Call(call);
             }
         }
 
         private void OnStartMoveToScanAreaDone(AsyncStatus status)
         {
-            if (_startMoveToScanAreaDoneHandler != null)
+            var handler = _startMoveToScanAreaDoneHandler;
+            if (handler != null)
             {
-                Action call = () => _startMoveToScanAreaDoneHandler(status);
+                Action call = () => handler(status);
                 AsyncTaskHelper.Call(call);
             }
         }
@@ -178,12 +183,11 @@ namespace CYVELIA.AR.Remote.Client.Modes
 
         public void StartMoveWithinScanArea(PointF newPosMm, Action<AsyncStatus> onMoveDone)
         {
-            // The handler is replaced even when the position check below throws.
-            _startMoveWithinScanAreaDoneHanlder = onMoveDone;
             // Contains treats the right and bottom edges as outside, so a point exactly on them is
             // rejected.
             if (!ScanAreaMm.Contains(newPosMm))
                 throw new ArgumentOutOfRangeException("newPosMm");
+            _startMoveWithinScanAreaDoneHanlder = onMoveDone;
             SyncTaskHelper.Call(()=>_remoteMode.StartMoveWithinScanArea(newPosMm));
         }
 
