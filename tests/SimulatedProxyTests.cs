@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
@@ -59,16 +60,22 @@ namespace Tests
             Assert.InRange(min, 50, 149);
             Assert.InRange(max, min, 149);
 
+            // A new acquisition, after a stop or without one, ends the running loop.
+            Func<List<long>, List<long>> restart = previous =>
+            {
+                var next = new List<long>();
+                setup.StartContinuousAcquisition((status, id) => { lock (next) next.Add(id); });
+                Wait.Until(() => { lock (next) return next.Count >= 2; });
+                int previousCount;
+                lock (previous)
+                    previousCount = previous.Count;
+                Wait.Until(() => { lock (next) return next.Count >= 4; });
+                lock (previous)
+                    Assert.Equal(previousCount, previous.Count);
+                return next;
+            };
             setup.StopAcquisition();
-            var second = new List<long>();
-            setup.StartContinuousAcquisition((status, id) => { lock (second) second.Add(id); });
-            Wait.Until(() => { lock (second) return second.Count >= 2; });
-            int firstCount;
-            lock (first)
-                firstCount = first.Count;
-            Wait.Until(() => { lock (second) return second.Count >= 4; });
-            lock (first)
-                Assert.Equal(firstCount, first.Count);
+            restart(restart(first));
             _proxy.StopMode();
         }
     }

@@ -27,6 +27,8 @@ namespace CYVELIA.AR.Remote.Client.Modes
 
         public void Dispose()
         {
+            // Ends a running acquisition loop, so it no longer calls back.
+            _cts.Cancel();
         }
 
         #endregion
@@ -139,10 +141,12 @@ namespace CYVELIA.AR.Remote.Client.Modes
         public ImageResult GetImageData(long imageId)
         {
             //dummy image
-            Bitmap btm = GenerateNoise(400, 400);
-            byte[] imgData = Bitmap2Array(btm);
-            var imageInfo  = new ImageInfo((uint)btm.Width, (uint)btm.Height, 8, 10);
-            return new ImageResult(imageInfo, imgData);
+            using (Bitmap btm = GenerateNoise(400, 400))
+            {
+                byte[] imgData = Bitmap2Array(btm);
+                var imageInfo  = new ImageInfo((uint)btm.Width, (uint)btm.Height, 8, 10);
+                return new ImageResult(imageInfo, imgData);
+            }
         }
 
         /// <summary>
