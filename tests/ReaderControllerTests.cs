@@ -49,6 +49,10 @@ namespace Tests
         {
             Assert.Equal(0, _controller.connect());
             Assert.Equal(1, _controller.connect());
+            // The next call connects anew and lets go of the first connection.
+            var first = _controller.m_reader;
+            Assert.Equal(0, _controller.connect());
+            Assert.ThrowsAny<Exception>(() => first.InstrumentId);
 
             _host.Dispose();
             Assert.Equal(1, new ReaderController().connect());

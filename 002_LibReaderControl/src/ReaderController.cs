@@ -57,6 +57,14 @@ namespace LibReaderControl
                     m_connected = false;
                 };
 
+                // A proxy left from an earlier connect is released before it is replaced, and
+                // its scan mode with it.
+                if (m_reader != null)
+                {
+                    m_reader.Dispose();
+                    m_scan_mode = null;
+                }
+
                 try
                 {
                     m_reader = ClientFactory.Connect(m_ip_addr, m_ip_port, timeout, handleException, onConnectionLost);
@@ -76,7 +84,7 @@ namespace LibReaderControl
             else
             {
                 // A second call does not reconnect; it only drops the flag, and the proxy stays
-                // open.
+                // open until the next call replaces it.
                 this.m_connected = false;
             }
 
