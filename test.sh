@@ -6,7 +6,7 @@ cd "$(dirname "$0")"
 dotnet build ReaderControl.slnx -nologo -v q
 TEMPLATE="/usr/share/Stilla/CrystalReader/Resources/Template Method"
 mkdir -p "$TEMPLATE"
-cp "002_LibReaderControl/Template Method/"* "$TEMPLATE/"
+cp "LibReaderControl/Template Method/"* "$TEMPLATE/"
 export MONO_IOMAP=all
 export USERPROFILE="${USERPROFILE:-$(mktemp -d)}"
 PACKAGES="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')"
