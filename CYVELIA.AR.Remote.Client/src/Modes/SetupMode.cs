@@ -32,7 +32,7 @@ namespace CYVELIA.AR.Remote.Client.Modes
         /// caller is notified when the remote event fires.
         /// </summary>
         private Action<AsyncStatus> _startMoveToScanAreaDoneHandler;
-        private Action<AsyncStatus> _startMoveWithinScanAreaDoneHanlder;
+        private Action<AsyncStatus> _startMoveWithinScanAreaDoneHandler;
         private Action<AsyncStatus> _startMoveZDoneHandler;
         private Action<AsyncStatus, long> _imageAcquiredHandler;
 
@@ -71,8 +71,7 @@ namespace CYVELIA.AR.Remote.Client.Modes
             {
                 // The lambda reads the field when the task runs, not when it is queued, so a
                 // handler replaced in between receives this event.
-                Action call = () => _imageAcquiredHandler(status, imageId);
-                AsyncTaskHelper.Call(call);
+                AsyncTaskHelper.Call(() => _imageAcquiredHandler(status, imageId));
             }
         }
 
@@ -83,18 +82,16 @@ namespace CYVELIA.AR.Remote.Client.Modes
             var handler = _startMoveZDoneHandler;
             if (handler != null)
             {
-                Action call = () => handler(status);
-                AsyncTaskHelper.Call(call);
+                AsyncTaskHelper.Call(() => handler(status));
             }
         }
 
         private void OnStartMoveWithinScanAreaDone(AsyncStatus status)
         {
-            var handler = _startMoveWithinScanAreaDoneHanlder;
+            var handler = _startMoveWithinScanAreaDoneHandler;
             if (handler != null)
             {
-                Action call = () => handler(status);
-                AsyncTaskHelper.Call(call);
+                AsyncTaskHelper.Call(() => handler(status));
             }
         }
 
@@ -103,8 +100,7 @@ namespace CYVELIA.AR.Remote.Client.Modes
             var handler = _startMoveToScanAreaDoneHandler;
             if (handler != null)
             {
-                Action call = () => handler(status);
-                AsyncTaskHelper.Call(call);
+                AsyncTaskHelper.Call(() => handler(status));
             }
         }
 
@@ -187,7 +183,7 @@ namespace CYVELIA.AR.Remote.Client.Modes
             // rejected.
             if (!ScanAreaMm.Contains(newPosMm))
                 throw new ArgumentOutOfRangeException("newPosMm");
-            _startMoveWithinScanAreaDoneHanlder = onMoveDone;
+            _startMoveWithinScanAreaDoneHandler = onMoveDone;
             SyncTaskHelper.Call(()=>_remoteMode.StartMoveWithinScanArea(newPosMm));
         }
 
