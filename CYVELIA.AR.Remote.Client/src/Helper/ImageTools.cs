@@ -32,7 +32,7 @@ namespace CYVELIA.AR.Remote.Client.Helper
                 dividend += (long) histo[i] * i;
                 divider += histo[i];
             }
-            return (double) dividend / (double) divider;
+            return (double) dividend / divider;
         }
 
         /// <summary>
@@ -203,15 +203,15 @@ namespace CYVELIA.AR.Remote.Client.Helper
             }
             bitmap.Palette = cp;
 
-            BitmapData srcData = null;
+            BitmapData dstData = null;
             try
             {
-                srcData = bitmap.LockBits(new Rectangle(0, 0, (int) imgInfo.Width, (int) imgInfo.Height),
+                dstData = bitmap.LockBits(new Rectangle(0, 0, (int) imgInfo.Width, (int) imgInfo.Height),
                     ImageLockMode.WriteOnly, bitmap.PixelFormat);
 
                 int imgPitch = (int) (imgInfo.Width*imgInfo.BytesPerPixel);
                 int bytesPerPixel = (int) imgInfo.BytesPerPixel;
-                int bitmapPitch = srcData.Stride;
+                int bitmapPitch = dstData.Stride;
 
                 // The table covers every 16-bit value, so any two-byte pixel can index it whatever
                 // Bitdepth says.
@@ -229,26 +229,26 @@ namespace CYVELIA.AR.Remote.Client.Helper
 
                 if (imgInfo.Bitdepth == 8)
                 {
-                    for (int y = 0; y < srcData.Height; y++)
+                    for (int y = 0; y < dstData.Height; y++)
                     {
-                        for (int x = 0; x < srcData.Width; x++)
+                        for (int x = 0; x < dstData.Width; x++)
                         {
                             // Destination rows advance by Stride, which may be padded beyond
                             // Width, while source rows are packed.
                             byte p = rawImgData[y*imgPitch + x*bytesPerPixel];
-                            ((byte*) srcData.Scan0.ToPointer())[y*bitmapPitch + x] = colorConvTab[p];
+                            ((byte*) dstData.Scan0.ToPointer())[y*bitmapPitch + x] = colorConvTab[p];
                         }
                     }
                 }
                 else
                 {
-                    for (int y = 0; y < srcData.Height; y++)
+                    for (int y = 0; y < dstData.Height; y++)
                     {
-                        for (int x = 0; x < srcData.Width; x++)
+                        for (int x = 0; x < dstData.Width; x++)
                         {
                             int p = (rawImgData[y*imgPitch + x*bytesPerPixel + 1])*256 +
                                     rawImgData[y*imgPitch + x*bytesPerPixel];
-                            ((byte*) srcData.Scan0.ToPointer())[y*bitmapPitch + x] = colorConvTab[p];
+                            ((byte*) dstData.Scan0.ToPointer())[y*bitmapPitch + x] = colorConvTab[p];
                         }
                     }
                 }
@@ -256,7 +256,7 @@ namespace CYVELIA.AR.Remote.Client.Helper
             finally
             {
                 // Unlocking in finally keeps an exception from leaving the bitmap locked.
-                if (srcData != null) bitmap.UnlockBits(srcData);
+                if (dstData != null) bitmap.UnlockBits(dstData);
             }
 
             return bitmap;
