@@ -35,8 +35,8 @@ namespace LibReaderControl
 
             if (!m_connected)
             {
-                const string m_ip_addr = "127.0.0.1";
-                const int m_ip_port = 33001;
+                const string ip_addr = "127.0.0.1";
+                const int ip_port = 33001;
                 const int timeout = 2000;
 
 
@@ -67,7 +67,7 @@ namespace LibReaderControl
 
                 try
                 {
-                    m_reader = ClientFactory.Connect(m_ip_addr, m_ip_port, timeout, handleException, onConnectionLost);
+                    m_reader = ClientFactory.Connect(ip_addr, ip_port, timeout, handleException, onConnectionLost);
                     m_reader.StartInit(iAmDoingNothing);
                     // Set only after Connect and StartInit both return without throwing; any
                     // exception leaves the flag false and the result 1.
@@ -76,7 +76,7 @@ namespace LibReaderControl
                 }
                 catch (Exception e)
                 {
-                    Console.WriteLine(e.Message.ToString());
+                    Console.WriteLine(e.Message);
                 }
 
 
@@ -249,8 +249,8 @@ namespace LibReaderControl
             updateScanParameters(0.750f, 1, 1, 1);
 
             m_setup_mode = m_reader.StartMode<ISetupMode>();
-            string app_data = Environment.GetEnvironmentVariable("USERPROFILE") + @"\Documents\Method";
-            m_setup_mode.Init(app_data + @"\Remote");
+            string documents = Environment.GetEnvironmentVariable("USERPROFILE") + @"\Documents\Method";
+            m_setup_mode.Init(documents + @"\Remote");
 
             m_setup_mode.StartMoveToScanArea(1, "A1", iAmDoingNothing);
             shakeQuickMovement(nb_minutes);
@@ -309,14 +309,12 @@ namespace LibReaderControl
             if (is_sapphire)
             {
                 System.IO.File.Move(documents + @"\Remote_Sapphire.svmpd", documents + @"\Remote.svmpd");
-                FileInfo del = new FileInfo(documents + @"\Remote_Opal.svmpd");
-                del.Delete();
+                new FileInfo(documents + @"\Remote_Opal.svmpd").Delete();
             }
             else
             {
                 System.IO.File.Move(documents + @"\Remote_Opal.svmpd", documents + @"\Remote.svmpd");
-                FileInfo del = new FileInfo(documents + @"\Remote_Sapphire.svmpd");
-                del.Delete();
+                new FileInfo(documents + @"\Remote_Sapphire.svmpd").Delete();
             }
         }
 
